@@ -8,13 +8,15 @@ using UnityEngine;
 
 internal static class Program {
     private const int Sony = 1356;
+    private const string Ds4 = "Wireless Controller";
+    private const string Ds4Adaptor = "Sony Interactive Entertainment Wireless Controller";
 
     private static void Main() {
         android.os.Build.VERSION.SDK_INT = 28;
-        InputDevice.Connect(11, Sony, 0x05C4, "Wireless Controller", "ds4-one", 98, 101);
-        InputDevice.Connect(12, Sony, 0x09CC, "Wireless Controller", "ds4-two");
+        InputDevice.Connect(11, Sony, 0x05C4, Ds4, "ds4-one", 98, 101);
+        InputDevice.Connect(12, Sony, 0x09CC, Ds4, "ds4-two");
         InputDevice.Connect(13, 0x2DC8, 0x3106, "Gamepad", "other-pad");
-        Input.SetJoystickNames("Wireless Controller", "Wireless Controller", "Gamepad");
+        Input.SetJoystickNames(Ds4, Ds4, "Gamepad");
 
         Player.LoadScene(typeof(Rewired.Platforms.Android.AndroidUnityInputHelper).Assembly);
         ReInput.Initialize();
@@ -23,13 +25,13 @@ internal static class Program {
         helper.DeviceChangedEvent += () => Console.WriteLine("DeviceChangedEvent raised in frame " + Time.frameCount);
         Print("Three pads", helper);
 
-        InputDevice.Connect(14, Sony, 0x0BA0, "Sony Interactive Entertainment Wireless Controller", "ds4-three");
-        Input.SetJoystickNames("Wireless Controller", "Wireless Controller", "Gamepad", "Sony Interactive Entertainment Wireless Controller");
+        InputDevice.Connect(14, Sony, 0x0BA0, Ds4Adaptor, "ds4-three");
+        Input.SetJoystickNames(Ds4, Ds4, "Gamepad", Ds4Adaptor);
         Player.RunFrame();
         Print("A third DualShock 4 connected", helper);
 
         InputDevice.Disconnect(11);
-        Input.SetJoystickNames("", "Wireless Controller", "Gamepad", "Sony Interactive Entertainment Wireless Controller");
+        Input.SetJoystickNames("", Ds4, "Gamepad", Ds4Adaptor);
         Player.RunFrame();
         Print("The first DualShock 4 disconnected", helper);
 
