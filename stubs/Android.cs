@@ -85,8 +85,15 @@ namespace android.view {
             _keyCodes = keyCodes;
         }
 
+        // The host side: run once, just after the next list of ids is read, as a change that comes meanwhile.
+        public static Action whileListing;
+
         public static int[] getDeviceIds() {
-            return _connected.ConvertAll(device => device._id).ToArray();
+            int[] ids = _connected.ConvertAll(device => device._id).ToArray();
+            Action meanwhile = whileListing;
+            whileListing = null;
+            if(meanwhile != null) meanwhile();
+            return ids;
         }
 
         // Null for an id that isn't connected.

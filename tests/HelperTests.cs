@@ -108,6 +108,14 @@ public class HelperTests : IDisposable {
         Player.RunFrame();
         Assert.Equal("b_[NOKEYMAP]", helper.GetUniqueDeviceIdentifier(Ds4, 1));
         Assert.Equal(2, _changes);
+        // A pad that connects while a rescan runs is taken in the next frame.
+        Input.SetJoystickNames(Ds4, Ds4, Ds4);
+        InputDevice.Change(2, Sony, 0x05C4, Ds4, "b");
+        InputDevice.whileListing = () => Pad(4, "d");
+        Player.RunFrame();
+        Player.RunFrame();
+        Assert.Equal("d_[KEYMAP]", helper.GetUniqueDeviceIdentifier(Ds4, 2));
+        Assert.Equal(4, _changes);
     }
 
     [Fact]

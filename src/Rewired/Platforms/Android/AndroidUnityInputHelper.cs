@@ -194,12 +194,12 @@ namespace Rewired.Platforms.Android {
             // Device callbacks only set the flag, so any number of add, change or remove
             // notifications in one frame cause a single DS4 refresh.
             if(!haveDeviceDelta) return;
+            // Cleared before the DS4 refresh, so a device change that comes during it is kept
+            // for the next frame.
+            __haveDeviceDelta = false;
             if(_ds4Helper != null) {
                 _ds4Helper.RefreshDevices();
             }
-            // Cleared after the DS4 refresh, so handlers of the event raised below see the
-            // refreshed entries.
-            __haveDeviceDelta = false;
 
             // Copied to a local so the null check and the call use the same delegate.
             System.Action action = this._DeviceChangedEvent;
