@@ -7,20 +7,20 @@ internal class AndroidDs4Detector : Rewired.Interfaces.IAndroidFallbackDS4Helper
     private const int PoolSize = 10;
     private static readonly int[] KeyCodesToProbe = new int[]{98, 101};
     private AndroidJavaClass inputDeviceClass;
-    private List<AndroidDs4Detector.DeviceEntry> entries;
+    private List<DeviceEntry> entries;
     private List<int> ds4JoystickIndices;
-    private List<AndroidDs4Detector.DeviceEntry> matchedEntries;
-    private List<AndroidDs4Detector.DeviceEntry> scannedEntries;
-    private Queue<AndroidDs4Detector.DeviceEntry> entryPool;
+    private List<DeviceEntry> matchedEntries;
+    private List<DeviceEntry> scannedEntries;
+    private Queue<DeviceEntry> entryPool;
 
     public AndroidDs4Detector() {
-        entries = new List<AndroidDs4Detector.DeviceEntry>();
+        entries = new List<DeviceEntry>();
         ds4JoystickIndices = new List<int>();
-        matchedEntries = new List<AndroidDs4Detector.DeviceEntry>();
-        scannedEntries = new List<AndroidDs4Detector.DeviceEntry>();
-        entryPool = new Queue<AndroidDs4Detector.DeviceEntry>(PoolSize);
+        matchedEntries = new List<DeviceEntry>();
+        scannedEntries = new List<DeviceEntry>();
+        entryPool = new Queue<DeviceEntry>(PoolSize);
         for (int i = 0; i < PoolSize; i++) {
-            entryPool.Enqueue(new AndroidDs4Detector.DeviceEntry());
+            entryPool.Enqueue(new DeviceEntry());
         }
         inputDeviceClass = new AndroidJavaClass("android.view.InputDevice");
         InitializeDevices();
@@ -55,7 +55,7 @@ internal class AndroidDs4Detector : Rewired.Interfaces.IAndroidFallbackDS4Helper
     /// <summary>
     /// Returns the first entry with that index, or null.
     /// </summary>
-    public AndroidDs4Detector.DeviceEntry FindEntry(int unityJoystickIndex, bool includeDisconnected) {
+    public DeviceEntry FindEntry(int unityJoystickIndex, bool includeDisconnected) {
         for (int i = 0; i < entries.Count; i++) {
             if (!includeDisconnected && !entries[i].IsConnected) {
                 continue;
@@ -85,7 +85,7 @@ internal class AndroidDs4Detector : Rewired.Interfaces.IAndroidFallbackDS4Helper
     private void UpdateDevices(string[] joystickNames) {
         int count = entries.Count;
         for (int i = 0; i < count; i++) {
-            AndroidDs4Detector.DeviceEntry entry = entries[i];
+            DeviceEntry entry = entries[i];
             if (!entry.IsConnected) {
                 continue;
             }
@@ -123,7 +123,7 @@ internal class AndroidDs4Detector : Rewired.Interfaces.IAndroidFallbackDS4Helper
         scannedEntries.Clear();
     }
 
-    private bool ScanAndroidDevices(List<AndroidDs4Detector.DeviceEntry> results, bool throwOnError) {
+    private bool ScanAndroidDevices(List<DeviceEntry> results, bool throwOnError) {
         results.Clear();
         bool failed = false;
         try {
@@ -165,7 +165,7 @@ internal class AndroidDs4Detector : Rewired.Interfaces.IAndroidFallbackDS4Helper
                             }
                             // The pool starts with PoolSize entries and falls back to allocation
                             // when empty. Recycled entries grow it past that size.
-                            AndroidDs4Detector.DeviceEntry entry = entryPool.Count > 0 ? entryPool.Dequeue() : new AndroidDs4Detector.DeviceEntry();
+                            DeviceEntry entry = entryPool.Count > 0 ? entryPool.Dequeue() : new DeviceEntry();
                             entry.DeviceId = deviceId;
                             entry.VendorId = vendorId;
                             entry.ProductId = productId;
@@ -192,10 +192,10 @@ internal class AndroidDs4Detector : Rewired.Interfaces.IAndroidFallbackDS4Helper
         return !failed;
     }
 
-    private static void RemoveEntriesWithUnityIndex(int unityIndex, List<AndroidDs4Detector.DeviceEntry> entries, Queue<AndroidDs4Detector.DeviceEntry> pool) {
+    private static void RemoveEntriesWithUnityIndex(int unityIndex, List<DeviceEntry> entries, Queue<DeviceEntry> pool) {
         // Iterates backward so RemoveAt does not skip the following element.
         for (int i = entries.Count - 1; i >= 0; i--) {
-            AndroidDs4Detector.DeviceEntry entry = entries[i];
+            DeviceEntry entry = entries[i];
             if (entry.UnityIndex == unityIndex) {
                 entries.RemoveAt(i);
                 entry.Reset();
@@ -209,12 +209,12 @@ internal class AndroidDs4Detector : Rewired.Interfaces.IAndroidFallbackDS4Helper
     /// reuse. Each pairing consumes its Unity index. Returns false once no DS4 indices remain,
     /// which stops the later passes.
     /// </summary>
-    private static bool MatchScannedEntries(bool requireSameDeviceId, List<AndroidDs4Detector.DeviceEntry> entries, List<AndroidDs4Detector.DeviceEntry> scanned, List<int> ds4Indices, List<AndroidDs4Detector.DeviceEntry> matched, Queue<AndroidDs4Detector.DeviceEntry> pool) {
+    private static bool MatchScannedEntries(bool requireSameDeviceId, List<DeviceEntry> entries, List<DeviceEntry> scanned, List<int> ds4Indices, List<DeviceEntry> matched, Queue<DeviceEntry> pool) {
         for (int j = 0; j < scanned.Count; j++) {
             if (ds4Indices.Count == 0) {
                 return false;
             }
-            AndroidDs4Detector.DeviceEntry scannedEntry = scanned[j];
+            DeviceEntry scannedEntry = scanned[j];
             for (int m = 0; m < entries.Count; m++) {
                 bool sameDeviceId;
                 int matchIndex;
@@ -224,7 +224,7 @@ internal class AndroidDs4Detector : Rewired.Interfaces.IAndroidFallbackDS4Helper
                 if (requireSameDeviceId && !sameDeviceId) {
                     continue;
                 }
-                AndroidDs4Detector.DeviceEntry existing = entries[matchIndex];
+                DeviceEntry existing = entries[matchIndex];
                 // If the matched entry's Unity slot no longer holds a DS4 name, the stale entry is
                 // recycled. The same start position is then searched again.
                 int indexPosition = ds4Indices.IndexOf(existing.UnityIndex);
@@ -253,14 +253,14 @@ internal class AndroidDs4Detector : Rewired.Interfaces.IAndroidFallbackDS4Helper
         return true;
     }
 
-    private static bool AssignNewEntries(List<AndroidDs4Detector.DeviceEntry> entries, List<AndroidDs4Detector.DeviceEntry> scanned, List<int> ds4Indices, Queue<AndroidDs4Detector.DeviceEntry> pool) {
+    private static bool AssignNewEntries(List<DeviceEntry> entries, List<DeviceEntry> scanned, List<int> ds4Indices, Queue<DeviceEntry> pool) {
         // A new device takes the lowest remaining DS4 index. Any older entry holding that index is
         // recycled first, so the index ends with this one entry.
         for (int i = 0; i < scanned.Count; i++) {
             if (ds4Indices.Count == 0) {
                 return false;
             }
-            AndroidDs4Detector.DeviceEntry entry = scanned[i];
+            DeviceEntry entry = scanned[i];
             entry.UnityIndex = ds4Indices[0];
             ds4Indices.RemoveAt(0);
             RemoveEntriesWithUnityIndex(entry.UnityIndex, entries, pool);
@@ -271,11 +271,11 @@ internal class AndroidDs4Detector : Rewired.Interfaces.IAndroidFallbackDS4Helper
         return true;
     }
 
-    private static bool FindBestMatch(List<AndroidDs4Detector.DeviceEntry> entries, List<AndroidDs4Detector.DeviceEntry> matched, AndroidDs4Detector.DeviceEntry target, bool connectedState, int startIndex, out bool sameDeviceId, out int index) {
+    private static bool FindBestMatch(List<DeviceEntry> entries, List<DeviceEntry> matched, DeviceEntry target, bool connectedState, int startIndex, out bool sameDeviceId, out int index) {
         int bestScore = 0;
         int bestIndex = -1;
         for (int m = startIndex; m < entries.Count; m++) {
-            AndroidDs4Detector.DeviceEntry candidate = entries[m];
+            DeviceEntry candidate = entries[m];
             if (matched.Contains(candidate)
                 || candidate.VendorId != target.VendorId
                 || candidate.ProductId != target.ProductId
@@ -344,7 +344,7 @@ internal class AndroidDs4Detector : Rewired.Interfaces.IAndroidFallbackDS4Helper
             Reset();
         }
 
-        public void CopyFrom(AndroidDs4Detector.DeviceEntry other) {
+        public void CopyFrom(DeviceEntry other) {
             DeviceId = other.DeviceId;
             VendorId = other.VendorId;
             ProductId = other.ProductId;
