@@ -18,7 +18,7 @@ namespace Rewired.Platforms.Android {
         private InputDeviceListenerProxy _onInputDeviceChangedAndroidListener;
 
         private int _cachedFrameCount = -1;
-        private bool __haveDeviceDelta = false;
+        private bool _haveDeviceDelta = false;
         private bool _didInitError;
 
         [CustomObfuscation(rename = false)]
@@ -190,13 +190,12 @@ namespace Rewired.Platforms.Android {
             _cachedFrameCount = frameCount;
 
             // refresh ds4 helper
-            bool haveDeviceDelta = __haveDeviceDelta;
             // Device callbacks only set the flag, so any number of add, change or remove
             // notifications in one frame cause a single DS4 refresh.
-            if(!haveDeviceDelta) return;
+            if(!_haveDeviceDelta) return;
             // Cleared before the DS4 refresh, so a device change that comes during it is kept
             // for the next frame.
-            __haveDeviceDelta = false;
+            _haveDeviceDelta = false;
             if(_ds4Helper != null) {
                 _ds4Helper.RefreshDevices();
             }
@@ -211,15 +210,15 @@ namespace Rewired.Platforms.Android {
         /// Refresh.
         /// </summary>
         private void OnDeviceAdded(int deviceId) {
-            __haveDeviceDelta = true;
+            _haveDeviceDelta = true;
         }
 
         private void OnDeviceChanged(int deviceId) {
-            __haveDeviceDelta = true;
+            _haveDeviceDelta = true;
         }
 
         private void OnDeviceRemoved(int deviceId) {
-            __haveDeviceDelta = true;
+            _haveDeviceDelta = true;
         }
 
         private class InputDeviceListenerProxy : AndroidJavaProxy {
