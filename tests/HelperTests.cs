@@ -1,4 +1,4 @@
-// One test a job of the helper, run from its start as the program joins it, then the rules the jobs rest on.
+// One test for each thing the helper does, run from its start as the program joins it, then the rules those rest on.
 // The stand-ins and the helper keep state in statics: each test leaves them as it found them.
 using System;
 using System.IO;
